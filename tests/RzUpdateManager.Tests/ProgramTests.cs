@@ -1,0 +1,118 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Runtime.Serialization.Formatters.Binary;
+
+using Ixtelin.UpdateManagerUI;
+using Xunit;
+
+namespace Ixtelin.UpdateManager.Tests
+{
+    /// <summary>
+    /// Drives the built program from its command line, with LocalApplicationData in a new folder
+    /// </summary>
+    public class ProgramTests
+    {
+        [Fact]
+        public void CommandLineRejectsAMissingOrBadProjectAndSkipsAnUnknownArgument()
+        {
+            string dataHome = NewFolder();
+            Assert.Contains("Failed to launch" + "System.Exception: Missing project name", Run(dataHome));
+            string output = Run(dataHome, "-bogus", "-project", "Nope");
+            Assert.Contains("Unrecognized command line argument: [-bogus]", output);
+            Assert.Contains("Bad project name", output);
+            Assert.False(Directory.Exists(Path.Combine(dataHome, "Ixtelin", "Synapse")));
+        }
+
+        [Fact]
+        public void UninstallRemovesTheProjectStorageAndKeepsTheUninstallationLog()
+        {
+            string dataHome = NewFolder();
+            string updates = Directory.CreateDirectory(Path.Combine(dataHome, "Ixtelin", "Synapse", "Updates")).FullName;
+            File.WriteAllText(Path.Combine(updates, "installer.sh"), "");
+
+            Run(dataHome, "-uninstall");
+
+            Assert.False(Directory.Exists(Path.Combine(dataHome, "Ixtelin", "Synapse")));
+            Assert.Contains("Removed", File.ReadAllText(Path.Combine(dataHome, "Ixtelin", "RzUninstallation", "RzUninstallation.log")));
+        }
+
+        [Fact]
+        public void AdminSubProcessRunsWhatItIsSentAndReturnsItsExitCode()
+        {
+            string dataHome = NewFolder();
+            string pipeName = "RzUpdateManagerTests-" + Guid.NewGuid();
+            using (NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName))
+            using (Process admin = Start(dataHome, "-project", "Synapse", "-admin", pipeName))
+            {
+                Assert.True(pipe.WaitForConnectionAsync().Wait(30000));
+                BinaryFormatter bf = new BinaryFormatter();
+                RzProcess sent = new RzProcess { FileName = Script(dataHome, "installer.sh", "exit 7"), Arguments = "", WorkingDirectory = dataHome, RunElevated = true };
+                bf.Serialize(pipe, sent);
+
+                RzProcess returned = (RzProcess)bf.Deserialize(pipe);
+
+                Assert.Equal(sent.FileName, returned.FileName);
+                Assert.Equal(7, returned.ExitCode);
+                pipe.Disconnect();
+                Assert.True(admin.WaitForExit(30000));
+            }
+        }
+
+        [Fact]
+        public void UpdateManagerEndsSynapseProcessesOnLaunch()
+        {
+            string dataHome = NewFolder();
+            string synapse = Path.Combine(dataHome, "RzSynapseTest");
+            File.Copy("/bin/sleep", synapse);
+            using (Process running = Process.Start(synapse, "60"))
+            using (Process updateManager = Start(dataHome, "-project", "Synapse"))
+            {
+                try
+                {
+                    Assert.True(running.WaitForExit(30000));
+                }
+                finally
+                {
+                    updateManager.Kill();
+                }
+            }
+        }
+
+        //-------------------------------------------------------------------------------------------
+        // Helpers
+
+        internal static string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "RzUpdateManagerTests", Guid.NewGuid().ToString())).FullName;
+        }
+
+        internal static string Script(string aFolder, string aName, string aBody)
+        {
+            string path = Path.Combine(aFolder, aName);
+            File.WriteAllText(path, "#!/bin/sh\n" + aBody + "\n");
+            Process.Start("chmod", "+x " + path).WaitForExit();
+            return path;
+        }
+
+        internal static Process Start(string aDataHome, params string[] aArgs)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RzUpdateManager.exe"), string.Join(" ", aArgs));
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            psi.EnvironmentVariables["XDG_DATA_HOME"] = aDataHome;
+            return Process.Start(psi);
+        }
+
+        static string Run(string aDataHome, params string[] aArgs)
+        {
+            using (Process process = Start(aDataHome, aArgs))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(30000));
+                return output;
+            }
+        }
+    }
+}
