@@ -383,11 +383,20 @@ namespace Ixtelin.UpdateManager
                                 ProcessStartInfo psi = Utilities.MakeProcessStartInfo(rp.FileName, rp.Arguments, rp.WorkingDirectory, rp.RunElevated);
                                 _logger.Debug("{0}: process start info: [{1}]", MethodBase.GetCurrentMethod().Name, psi);
 
-                                Process prog = Process.Start(psi);
-                                prog.WaitForExit();
-
                                 rp.Id = 0;
-                                rp.ExitCode = prog.ExitCode;
+                                rp.ExitCode = -1;
+
+                                try
+                                {
+                                    Process prog = Process.Start(psi);
+                                    prog.WaitForExit();
+                                    rp.ExitCode = prog.ExitCode;
+                                }
+                                catch (Exception ex3)
+                                {
+                                    // Sent back with ExitCode -1, so that the update manager does not wait for it forever
+                                    _logger.Debug("{0}: Process could not start. [{1}]", MethodBase.GetCurrentMethod().Name, ex3.ToString());
+                                }
 
                                 _logger.Debug("{0}: Returned from process: [{1}]", MethodBase.GetCurrentMethod().Name, rp);
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
 
 using Ixtelin.UpdateManagerUI;
 using Xunit;
@@ -55,6 +56,11 @@ namespace Ixtelin.UpdateManager.Tests
 
                 Assert.Equal(sent.FileName, returned.FileName);
                 Assert.Equal(7, returned.ExitCode);
+
+                sent.FileName = Path.Combine(dataHome, "notes.txt");
+                File.WriteAllText(sent.FileName, "not a program");
+                bf.Serialize(pipe, sent);
+                Assert.Equal(-1, ((RzProcess)bf.Deserialize(pipe)).ExitCode);
                 pipe.Disconnect();
                 Assert.True(admin.WaitForExit(30000));
             }
@@ -78,6 +84,37 @@ namespace Ixtelin.UpdateManager.Tests
                     updateManager.Kill();
                 }
             }
+        }
+
+        [Fact]
+        public void UpdateManagerAppliesThePendingUpdatesAndKeepsAFailedOne()
+        {
+            string dataHome = NewFolder();
+            string updates = Directory.CreateDirectory(Path.Combine(dataHome, "Ixtelin", "Synapse", "Updates")).FullName;
+            string marks = Path.Combine(dataHome, "marks");
+            string applies = Script(updates, "1-applies.sh", "echo 1 >> " + marks);
+            string fails = Script(updates, "2-fails.sh", "echo 2 >> " + marks + "\nexit 5");
+            string log = Path.Combine(dataHome, "Ixtelin", "Synapse", "Synapse.log");
+
+            using (Process updateManager = Start(dataHome, "-project", "Synapse"))
+            {
+                try
+                {
+                    for (int i = 0; (i < 300) && ((File.Exists(log) == false) || (File.ReadAllText(log).Contains("Done: ") == false)); i++)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
+                finally
+                {
+                    updateManager.Kill();
+                }
+            }
+
+            Assert.Contains("Done: 1 of 2 updates applied", File.ReadAllText(log));
+            Assert.Equal("1\n2\n", File.ReadAllText(marks));
+            Assert.False(File.Exists(applies));
+            Assert.True(File.Exists(fails));
         }
 
         //-------------------------------------------------------------------------------------------
