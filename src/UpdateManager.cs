@@ -67,7 +67,23 @@ namespace Ixtelin.UpdateManager
                 int applied = 0;
                 bool restart = false;
 
-                using (NamedPipeServerStream pipe = (Utilities.IsAnAdministrator() == true) ? null : StartAdminSubProcess())
+                NamedPipeServerStream pipe = null;
+                if (Utilities.IsAnAdministrator() == false)
+                {
+                    try
+                    {
+                        pipe = StartAdminSubProcess();
+                    }
+                    catch (Exception ex)
+                    {
+                        // Such as a declined elevation prompt: no installer can run
+                        _logger.Debug("{0}: {1}", MethodBase.GetCurrentMethod().Name, ex);
+                        Report("Could not start the admin sub-process: " + ex.Message);
+                        return;
+                    }
+                }
+
+                using (pipe)
                 {
                     foreach (string installer in installers)
                     {
