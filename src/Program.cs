@@ -321,7 +321,15 @@ namespace Ixtelin.UpdateManager
                     if (process.ProcessName.StartsWith("RzSynapse"))
                     {
                         _logger.Debug("{0}: Killing: [{1}]", MethodBase.GetCurrentMethod().Name, process.ToString());
-                        process.Kill();
+                        try
+                        {
+                            process.Kill();
+                        }
+                        catch (Exception ex1)
+                        {
+                            // Such as one that has exited meanwhile; the others are still ended
+                            _logger.Debug("{0}: {1}", MethodBase.GetCurrentMethod().Name, ex1.Message);
+                        }
                     }
                 }
 
@@ -372,6 +380,7 @@ namespace Ixtelin.UpdateManager
                         try
                         {
                             BinaryFormatter bf = new BinaryFormatter();
+                            bf.Binder = new RzProcessBinder();
                             RzProcess rp = (RzProcess)bf.Deserialize(pipeClient);
 
                             if (rp.RunElevated == false)
@@ -388,9 +397,15 @@ namespace Ixtelin.UpdateManager
 
                                 try
                                 {
+                                    // Only an installer waiting in the project's Updates folder is run elevated
+                                    if (Path.GetFullPath(rp.FileName).StartsWith(Path.GetFullPath(MainStorage.Instance.UpdatesFolder) + Path.DirectorySeparatorChar) == false)
+                                    {
+                                        throw new UnauthorizedAccessException("Not in the Updates folder [" + MainStorage.Instance.UpdatesFolder + "]");
+                                    }
                                     Process prog = Process.Start(psi);
                                     prog.WaitForExit();
                                     rp.ExitCode = prog.ExitCode;
+                                    prog.Dispose();
                                 }
                                 catch (Exception ex3)
                                 {

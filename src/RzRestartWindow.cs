@@ -68,6 +68,8 @@ namespace Ixtelin.UpdateManager
                 }
 
                 dlgResult = rzRestartWindow.ShowDialog(form);
+                rzRestartWindow.Dispose();
+                form.Dispose();
             }
             catch (Exception ex)
             {

@@ -165,6 +165,7 @@ namespace Ixtelin.UpdateManager
             }
 
             BinaryFormatter bf = new BinaryFormatter();
+            bf.Binder = new RzProcessBinder();
             bf.Serialize(aPipe, aProcess);
             return (RzProcess)bf.Deserialize(aPipe);
         }

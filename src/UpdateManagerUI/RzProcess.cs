@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace Ixtelin.UpdateManagerUI
 {
@@ -19,6 +20,21 @@ namespace Ixtelin.UpdateManagerUI
         {
             return string.Format("FileName: [{0}]; Arguments: [{1}]; WorkingDirectory: [{2}]; RunElevated: [{3}]; Id: [{4}]; ExitCode: [{5}]",
                 FileName, Arguments, WorkingDirectory, RunElevated, Id, ExitCode);
+        }
+    }
+
+    /// <summary>
+    /// Lets a BinaryFormatter read an RzProcess and no other type from the named pipe
+    /// </summary>
+    public class RzProcessBinder : SerializationBinder
+    {
+        public override Type BindToType(string aAssemblyName, string aTypeName)
+        {
+            if (aTypeName != typeof(RzProcess).FullName)
+            {
+                throw new SerializationException("Unexpected type: [" + aTypeName + "]");
+            }
+            return typeof(RzProcess);
         }
     }
 }

@@ -40,16 +40,17 @@ namespace Ixtelin.UpdateManager.Tests
         }
 
         [Fact]
-        public void AdminSubProcessRunsWhatItIsSentAndReturnsItsExitCode()
+        public void AdminSubProcessRunsOnlyInstallersInTheUpdatesFolderAndReturnsTheirExitCode()
         {
             string dataHome = NewFolder();
+            string updates = Directory.CreateDirectory(Path.Combine(dataHome, "Ixtelin", "Synapse", "Updates")).FullName;
             string pipeName = "RzUpdateManagerTests-" + Guid.NewGuid();
             using (NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName))
             using (Process admin = Start(dataHome, "-project", "Synapse", "-admin", pipeName))
             {
                 Assert.True(pipe.WaitForConnectionAsync().Wait(30000));
                 BinaryFormatter bf = new BinaryFormatter();
-                RzProcess sent = new RzProcess { FileName = Script(dataHome, "installer.sh", "exit 7"), Arguments = "", WorkingDirectory = dataHome, RunElevated = true };
+                RzProcess sent = new RzProcess { FileName = Script(updates, "installer.sh", "exit 7"), Arguments = "", WorkingDirectory = updates, RunElevated = true };
                 bf.Serialize(pipe, sent);
 
                 RzProcess returned = (RzProcess)bf.Deserialize(pipe);
@@ -57,10 +58,16 @@ namespace Ixtelin.UpdateManager.Tests
                 Assert.Equal(sent.FileName, returned.FileName);
                 Assert.Equal(7, returned.ExitCode);
 
-                sent.FileName = Path.Combine(dataHome, "notes.txt");
+                sent.FileName = Path.Combine(updates, "notes.txt");
                 File.WriteAllText(sent.FileName, "not a program");
                 bf.Serialize(pipe, sent);
                 Assert.Equal(-1, ((RzProcess)bf.Deserialize(pipe)).ExitCode);
+
+                string mark = Path.Combine(dataHome, "ran");
+                sent.FileName = Script(dataHome, "elsewhere.sh", "touch " + mark);
+                bf.Serialize(pipe, sent);
+                Assert.Equal(-1, ((RzProcess)bf.Deserialize(pipe)).ExitCode);
+                Assert.False(File.Exists(mark));
                 pipe.Disconnect();
                 Assert.True(admin.WaitForExit(30000));
             }
