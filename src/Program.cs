@@ -398,7 +398,7 @@ namespace Ixtelin.UpdateManager
                                 try
                                 {
                                     // Only an installer waiting in the project's Updates folder is run elevated
-                                    if (Path.GetFullPath(rp.FileName).StartsWith(Path.GetFullPath(MainStorage.Instance.UpdatesFolder) + Path.DirectorySeparatorChar) == false)
+                                    if (Path.GetFullPath(rp.FileName).StartsWith(Path.GetFullPath(MainStorage.Instance.UpdatesFolder) + Path.DirectorySeparatorChar, StringComparison.Ordinal) == false)
                                     {
                                         throw new UnauthorizedAccessException("Not in the Updates folder [" + MainStorage.Instance.UpdatesFolder + "]");
                                     }
