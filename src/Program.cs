@@ -135,7 +135,6 @@ namespace Ixtelin.UpdateManager
         {
             try
             {
-                string ExeName = Util.GetProcessExeName();
                 string appDataLocalFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
                 if (Settings.Default.PreserveUninstallationLogs == true)
@@ -174,7 +173,6 @@ namespace Ixtelin.UpdateManager
         {
             try
             {
-                string aAdminNamedPipe = optionAdminNamedPipe;
                 string ProjectName = MainStorage.Instance.ProjectNameString(optionProjectType);
 
                 Log4netLogger.Configure(ProjectName, "config.log4net");
@@ -208,10 +206,10 @@ namespace Ixtelin.UpdateManager
                     }
                     else
                     {
-                        if (string.IsNullOrEmpty(aAdminNamedPipe) == false)
+                        if (string.IsNullOrEmpty(optionAdminNamedPipe) == false)
                         {
                             _logger.Debug("{0}: Got a valid named pipe for admin sub-process", MethodBase.GetCurrentMethod().Name);
-                            Utilities.RUMNamedPipeName = aAdminNamedPipe;
+                            Utilities.RUMNamedPipeName = optionAdminNamedPipe;
                         }
                         else
                         {
